@@ -41,7 +41,7 @@ namespace SoftUpdater.Core
                 string md5Text = "";
                 for (int i = 0; i < md5Result.Length; i++)
                 {
-                    md5Text += md5Result[i].ToString("x");
+                    md5Text += md5Result[i].ToString("x2");
                 }
                 fileVersion.Md5 = md5Text;
 
