@@ -13,16 +13,18 @@ namespace Tests
 {
     /// <summary>
     /// The SQL Server stand-in from stubs/SqlServer, started in this process on the port that
-    /// 001_test's App.config names, seeded with the program's schema.
+    /// 001_test's App.config names, seeded with the program's schema and the tables of Items.sql.
     /// </summary>
     public class StandIn
     {
-        public readonly DbDapper Db = new DbDapper(ConfigurationManager.ConnectionStrings["test"].ConnectionString);
+        public static readonly string ConnectionString = ConfigurationManager.ConnectionStrings["test"].ConnectionString;
+        public readonly DbDapper Db = new DbDapper(ConnectionString);
 
         public StandIn()
         {
             var schema = Path.Combine(AppContext.BaseDirectory, "OrderStyleBOM.sql");
-            new Thread(() => SqlServer.Program.Main(new[] { "1433", schema })) { IsBackground = true }.Start();
+            var items = Path.Combine(AppContext.BaseDirectory, "Items.sql");
+            new Thread(() => SqlServer.Program.Main(new[] { "1433", schema, items })) { IsBackground = true }.Start();
             for (int i = 0; i < 100; i++)
             {
                 try

@@ -184,23 +184,20 @@ namespace test.DBO
                 using (IDataReader rd = conn.ExecuteReader(commandText, paras))
                 {
                     DataTable dt = new DataTable();
+                    // Columns are built from the reader's fields, so a query that returns no rows
+                    // still yields its columns.
+                    for (int i = 0; i < rd.FieldCount; i++)
+                    {
+                        dt.Columns.Add(rd.GetName(i), rd.GetFieldType(i));
+                    }
                     while (rd.Read())
                     {
                         DataRow dr;
-                        // Columns are built from the first row only, so a query that returns no
-                        // rows yields a table with no columns at all.
-                        if (dt.Columns.Count == 0)
-                        {
-                            for (int i = 0; i < rd.FieldCount; i++)
-                            {
-                                dt.Columns.Add(rd.GetName(i), rd.GetFieldType(i));
-                            }
-                        }
                         dr = dt.Rows.Add();
                         for (int i = 0; i < rd.FieldCount; i++)
                         {
-                            // Values are copied by ordinal, which relies on the column order set
-                            // up from the first row.
+                            // Values are copied by ordinal, in the column order set up from the
+                            // reader's fields.
                             dr[i] = rd.GetValue(i);
                         }
                     }

@@ -195,12 +195,11 @@ namespace test.DBO
         {
             using (var db = NewContext())
             {
-                // Only the left member name and the right value of the expression are used; the
-                // SQL is always an equality test, whatever operator the expression holds.
+                // The left member name, the operator and the right value of the expression are used.
                 var result = where.GetBinaryExpressionInfo();
                 var keyField = result.LeftName;
                 var value = result.GetRightValue();
-                db.Sql($"delete from {typeof(T).Name} where {keyField}=@id")
+                db.Sql($"delete from {typeof(T).Name} where {keyField}{result.Operator}@id")
                     .Parameter("id", value)
                     .Execute();
             }
@@ -280,12 +279,11 @@ namespace test.DBO
 		{
 			T result;
 			using (var db = NewContext()) {
-				// As in Delete, the comparison operator in the expression is ignored and the query
-				// always tests equality.
+				// As in Delete, the comparison operator in the expression is used.
 				var re = where.GetBinaryExpressionInfo();
 				var keyField = re.LeftName;
 				var value = re.GetRightValue();
-				var sql = $"select * from {typeof(T).Name} where {keyField}=@id";
+				var sql = $"select * from {typeof(T).Name} where {keyField}{re.Operator}@id";
 				result = db.Sql(sql).Parameter("id", value).QuerySingle<T>();
 			}
 			return result;
@@ -411,9 +409,8 @@ namespace test.DBO
         {
             var query = new StringBuilder();
             query.Append("select count(*) from ").Append(tableName);
-            // Only null skips the WHERE clause; an empty string still appends " WHERE " with
-            // nothing after it.
-            if (whereCondtion != null) { query.Append(" WHERE ").Append(whereCondtion); }
+            // A null or empty condition leaves out the WHERE clause.
+            if (!string.IsNullOrEmpty(whereCondtion)) { query.Append(" WHERE ").Append(whereCondtion); }
             var result = db.Sql(query.ToString());
             if (paras != null) {
                 for (int i = 0; i < paras.Length; i++)
@@ -442,7 +439,7 @@ namespace test.DBO
         {
             var query = new StringBuilder();
             query.Append("if exists (select * from ").Append(tableName);
-            if (whereCondtion != null) { query.Append(" WHERE ").Append(whereCondtion); }
+            if (!string.IsNullOrEmpty(whereCondtion)) { query.Append(" WHERE ").Append(whereCondtion); }
             // The query always yields exactly one row, 1 or 0, so QuerySingle<int> has a value to
             // read even when no row matches.
             query.Append(" ) select 1 else select 0");
@@ -484,10 +481,10 @@ namespace test.DBO
         }
         public SelectOneBuilder<T> Where(string columnName,object value)
         {
-            sb.Append(" AND ").Append(columnName).Append(" = @").Append(columnName);
-            // The parameter is named after the column, so two conditions on the same column share
-            // one parameter name and the later value overwrites the earlier one in the dictionary.
-            parameters[columnName] = value;
+            // Each condition has its own parameter, so two conditions on one column keep both values.
+            var parameterName = "p" + parameters.Count;
+            sb.Append(" AND ").Append(columnName).Append(" = @").Append(parameterName);
+            parameters[parameterName] = value;
             return this;
         }
         public SelectOneBuilder<T> Where( Expression<Func<T, bool>> exp)
@@ -495,35 +492,34 @@ namespace test.DBO
             var result = exp.GetBinaryExpressionInfo();
             var columnName = result.LeftName;
             var value = result.GetRightValue();
+            var parameterName = "p" + parameters.Count;
             sb.Append(" AND ");
             // Only simple comparisons of a column against a value are translated; any other node
             // type throws, before anything is appended to the parameters.
             switch (result.Body.NodeType)
             {
                 case ExpressionType.Equal:
-                    sb.AppendFormat("{0} = @{0}", columnName);
+                    sb.AppendFormat("{0} = @{1}", columnName, parameterName);
                     break;
                 case ExpressionType.GreaterThan:
-                    sb.AppendFormat("{0} > @{0}", columnName);
+                    sb.AppendFormat("{0} > @{1}", columnName, parameterName);
                     break;
                 case ExpressionType.GreaterThanOrEqual:
-                    sb.AppendFormat("{0} >= @{0}", columnName);
+                    sb.AppendFormat("{0} >= @{1}", columnName, parameterName);
                     break;
                 case ExpressionType.LessThan:
-                    sb.AppendFormat("{0} < @{0}", columnName);
+                    sb.AppendFormat("{0} < @{1}", columnName, parameterName);
                     break;
                 case ExpressionType.LessThanOrEqual:
-                    sb.AppendFormat("{0} <= @{0}", columnName);
+                    sb.AppendFormat("{0} <= @{1}", columnName, parameterName);
                     break;
                 case ExpressionType.NotEqual:
-                    sb.AppendFormat("{0} != @{0}", columnName);
+                    sb.AppendFormat("{0} != @{1}", columnName, parameterName);
                     break;
                 default:
                     throw new NotSupportedException("Unsupported expression type: " + result.Body.NodeType);
             }
-            // As with the string overload, a second condition on the same column replaces the
-            // value bound for the first.
-            parameters[columnName] = value;
+            parameters[parameterName] = value;
             return this;
         }
         public T Execute()

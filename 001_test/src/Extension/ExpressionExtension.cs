@@ -9,6 +9,12 @@ namespace test.Extension
     /// </summary>
     public class BinaryExpressionInfo
     {
+        static readonly Dictionary<ExpressionType, string> operators = new Dictionary<ExpressionType, string>
+        {
+            { ExpressionType.Equal, "=" }, { ExpressionType.GreaterThan, ">" }, { ExpressionType.GreaterThanOrEqual, ">=" },
+            { ExpressionType.LessThan, "<" }, { ExpressionType.LessThanOrEqual, "<=" }, { ExpressionType.NotEqual, "!=" }
+        };
+
         public BinaryExpression Body { get; set; }
 
         public string LeftName
@@ -17,6 +23,19 @@ namespace test.Extension
             {
                 var left = Body.Left is UnaryExpression unary ? unary.Operand : Body.Left;
                 return ((MemberExpression)left).Member.Name;
+            }
+        }
+
+        /// <summary>
+        /// The comparison in SQL: =, >, >=, <, <= or !=.
+        /// </summary>
+        public string Operator
+        {
+            get
+            {
+                string sqlOperator;
+                if (!operators.TryGetValue(Body.NodeType, out sqlOperator)) throw new NotSupportedException("Unsupported expression type: " + Body.NodeType);
+                return sqlOperator;
             }
         }
 
