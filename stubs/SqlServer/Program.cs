@@ -87,15 +87,15 @@ namespace SqlServer
                         var r = new BinaryReader(new MemoryStream(message.ToArray()));
                         var answer = new MemoryStream();
                         var w = new BinaryWriter(answer);
-                        if ((status & 0x08) != 0 && inTransaction)
-                        {
-                            // A pooled connection was reset: what its session left open is undone.
-                            Execute(db, "ROLLBACK", null, null, w);
-                            answer.SetLength(0);
-                            inTransaction = false;
-                        }
                         try
                         {
+                            if ((status & 0x08) != 0 && inTransaction)
+                            {
+                                // A pooled connection was reset: what its session left open is undone.
+                                inTransaction = false;
+                                Execute(db, "ROLLBACK", null, null, w);
+                                answer.SetLength(0);
+                            }
                             switch (header[0])
                             {
                                 case 0x12:
