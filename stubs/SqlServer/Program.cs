@@ -38,7 +38,7 @@ namespace SqlServer
             {
                 foreach (var batch in Regex.Split(File.ReadAllText(file), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
                 {
-                    if (batch.Trim().Length > 0) Execute(keepAlive, batch, new List<string>(), new List<object>(), new BinaryWriter(new MemoryStream()));
+                    if (batch.Trim().Length > 0) Execute(keepAlive, batch, null, null, new BinaryWriter(Stream.Null));
                 }
             }
             var listener = new TcpListener(IPAddress.Loopback, port);
@@ -93,8 +93,7 @@ namespace SqlServer
                             {
                                 // A pooled connection was reset: what its session left open is undone.
                                 inTransaction = false;
-                                Execute(db, "ROLLBACK", null, null, w);
-                                answer.SetLength(0);
+                                Execute(db, "ROLLBACK", null, null, new BinaryWriter(Stream.Null));
                             }
                             switch (header[0])
                             {
@@ -121,8 +120,7 @@ namespace SqlServer
                                 case 0x0E:
                                     SkipHeaders(r);
                                     int request = r.ReadUInt16();
-                                    Execute(db, request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK", null, null, w);
-                                    answer.SetLength(0);
+                                    Execute(db, request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK", null, null, new BinaryWriter(Stream.Null));
                                     inTransaction = request == 5;
                                     var descriptor = BitConverter.GetBytes(request == 5 ? Interlocked.Increment(ref transactions) : 0);
                                     Token(w, 0xE3, b =>
@@ -244,16 +242,20 @@ namespace SqlServer
                 rows.Add(row);
             }
             var kind = new char[count];
-            var plp = new bool[count];
-            w.Write((byte)0x81);
-            w.Write((ushort)count);
             for (int i = 0; i < count; i++)
             {
                 var declared = kinds.FirstOrDefault(k => Regex.IsMatch(types[i], k[0]));
                 var first = rows.Select(row => row[i]).FirstOrDefault(v => !(v is DBNull));
                 kind[i] = declared != null ? declared[1][0] : first is long ? 'i' : first is double ? 'f' : first is byte[] ? 'x' : 's';
                 if (kind[i] == 'i' && rows.Any(row => row[i] is long l && (l > int.MaxValue || l < int.MinValue))) kind[i] = 'l';
-                plp[i] = rows.Any(row => Bytes(kind[i], row[i]).Length > 8000);
+            }
+            // Each value is encoded once: its length decides PLP for the column, then it is written.
+            var encoded = rows.Select(row => row.Select((v, i) => Bytes(kind[i], v)).ToArray()).ToList();
+            var plp = Enumerable.Range(0, count).Select(i => encoded.Any(row => row[i].Length > 8000)).ToArray();
+            w.Write((byte)0x81);
+            w.Write((ushort)count);
+            for (int i = 0; i < count; i++)
+            {
                 w.Write(0);
                 w.Write((ushort)0x0009);
                 switch (kind[i])
@@ -267,13 +269,13 @@ namespace SqlServer
                 }
                 BVarChar(w, reader.GetName(i));
             }
-            foreach (var row in rows)
+            for (int r = 0; r < rows.Count; r++)
             {
                 w.Write((byte)0xD1);
                 for (int i = 0; i < count; i++)
                 {
-                    bool isNull = row[i] is DBNull;
-                    var data = isNull ? new byte[0] : Bytes(kind[i], row[i]);
+                    bool isNull = rows[r][i] is DBNull;
+                    var data = encoded[r][i];
                     if (kind[i] != 's' && kind[i] != 'x') w.Write((byte)data.Length);
                     else if (!plp[i]) w.Write(isNull ? (ushort)0xFFFF : (ushort)data.Length);
                     else
