@@ -496,29 +496,7 @@ namespace test.DBO
             sb.Append(" AND ");
             // Only simple comparisons of a column against a value are translated; any other node
             // type throws, before anything is appended to the parameters.
-            switch (result.Body.NodeType)
-            {
-                case ExpressionType.Equal:
-                    sb.AppendFormat("{0} = @{1}", columnName, parameterName);
-                    break;
-                case ExpressionType.GreaterThan:
-                    sb.AppendFormat("{0} > @{1}", columnName, parameterName);
-                    break;
-                case ExpressionType.GreaterThanOrEqual:
-                    sb.AppendFormat("{0} >= @{1}", columnName, parameterName);
-                    break;
-                case ExpressionType.LessThan:
-                    sb.AppendFormat("{0} < @{1}", columnName, parameterName);
-                    break;
-                case ExpressionType.LessThanOrEqual:
-                    sb.AppendFormat("{0} <= @{1}", columnName, parameterName);
-                    break;
-                case ExpressionType.NotEqual:
-                    sb.AppendFormat("{0} != @{1}", columnName, parameterName);
-                    break;
-                default:
-                    throw new NotSupportedException("Unsupported expression type: " + result.Body.NodeType);
-            }
+            sb.AppendFormat("{0} {1} @{2}", columnName, result.Operator, parameterName);
             parameters[parameterName] = value;
             return this;
         }
