@@ -94,6 +94,8 @@ namespace Tests
             Assert.Equal(typeof(int), empty.Columns["ID"].DataType);
             Assert.Equal(2, dapper.GetDataTable("select * from Item").Rows.Count);
             Assert.Equal("one", dapper.GetDataSet("select * from Item where ID = @ID", new { ID = 1 }).Tables[0].Rows[0]["Name"]);
+            Assert.Equal(2, dapper.GetDataTable("select * from Item where @Name is null", new { Name = (string)null }).Rows.Count);
+            Assert.Equal(2, dapper.GetDataSet("select * from Item where @Name is null", new { Name = (string)null }).Tables[0].Rows.Count);
         }
 
         [Fact]

@@ -43,6 +43,9 @@ namespace Tests
             Assert.Equal("/sub", dll.PathName);
             Assert.Equal(Convert.ToHexString(MD5.HashData(new byte[] { 0 })).ToLower(), dll.Md5);
             Assert.Equal(32, dll.Md5.Length);
+
+            builder.Build(root + Path.DirectorySeparatorChar);
+            Assert.True(local.Equals(builder.LoadLocal(root)));
         }
 
         [Fact]

@@ -34,10 +34,17 @@ namespace SoftUpdater.Core
                 var fileExt = Path.GetExtension(fileVersion.FileName.ToLower());
                 if (!string.IsNullOrEmpty(fileExt) && noDownloadFileExts.Contains(fileExt)) { continue; }
 
-                fileVersion.PathName = Path.GetDirectoryName(pathName).Replace(rootPath, "");
+                fileVersion.PathName = Path.GetDirectoryName(pathName).Replace(Path.TrimEndingDirectorySeparator(rootPath), "");
                 FileStream file = new FileStream(pathName, FileMode.Open, FileAccess.Read);
-                byte[] md5Result = md5.ComputeHash(file);
-                file.Close();
+                byte[] md5Result;
+                try
+                {
+                    md5Result = md5.ComputeHash(file);
+                }
+                finally
+                {
+                    file.Close();
+                }
                 string md5Text = "";
                 for (int i = 0; i < md5Result.Length; i++)
                 {

@@ -49,7 +49,7 @@ namespace SoftUpdater.Core
                 var fileInfo = new FileInfo(file);
                 if (fileInfo.Name.Length != "yyyyMMdd.txt".Length) continue;
                 DateTime filedate;
-                DateTime.TryParseExact(fileInfo.Name.Substring(0,8), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out filedate);
+                if (!DateTime.TryParseExact(fileInfo.Name.Substring(0,8), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out filedate)) continue;
                 if (filedate.AddDays(7) < DateTime.Now.Date)
                 {
                     File.Delete(file);
@@ -64,8 +64,14 @@ namespace SoftUpdater.Core
             string path = Path.Combine(logPath, DateTime.Now.ToString("yyyyMMdd") + ExtendedName);
 
             StreamWriter writer = new StreamWriter(path, true);
-            writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ")+msg);
-            writer.Close();
+            try
+            {
+                writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ")+msg);
+            }
+            finally
+            {
+                writer.Close();
+            }
         }
     }
 }

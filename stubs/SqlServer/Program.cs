@@ -167,7 +167,8 @@ namespace SqlServer
             while (r.BaseStream.Position < r.BaseStream.Length)
             {
                 names.Add(Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2)));
-                r.ReadByte();
+                // Status 0x02 asks for the parameter's default; no parameter here declares one.
+                if ((r.ReadByte() & 0x02) != 0) throw new InvalidOperationException("The query expects the parameter '" + names.Last() + "', which was not supplied.");
                 values.Add(ReadValue(r));
             }
             if (name == "sp_executesql")

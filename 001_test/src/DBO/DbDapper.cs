@@ -224,7 +224,7 @@ namespace test.DBO
                         PropertyInfo[] propertyInfo = paras.GetType().GetProperties();
                         foreach (var item in propertyInfo)
                         {
-                            cmd.Parameters.AddWithValue("@" + item.Name, item.GetValue(paras, null));
+                            cmd.Parameters.AddWithValue("@" + item.Name, item.GetValue(paras, null) ?? DBNull.Value);
                         }
                     }
                     using (var adapter = new SqlDataAdapter(cmd))
@@ -250,7 +250,7 @@ namespace test.DBO
                         PropertyInfo[] propertyInfo = paras.GetType().GetProperties();
                         foreach (var item in propertyInfo)
                         {
-                            cmd.Parameters.AddWithValue("@" + item.Name, item.GetValue(paras, null));
+                            cmd.Parameters.AddWithValue("@" + item.Name, item.GetValue(paras, null) ?? DBNull.Value);
                         }
                     }
                     using (var adapter = new SqlDataAdapter(cmd))
