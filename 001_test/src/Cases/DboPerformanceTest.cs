@@ -60,20 +60,20 @@ namespace test.Cases
                 ShowTestTime("查询5000条记录", timeWatch);
 
                 //更新100条
-                DataTable dtFive = tester.GetDataTable("Select top(100) * From OrderStyleBOM order by ID");
+                DataTable dtHundred = tester.GetDataTable("Select top(100) * From OrderStyleBOM order by ID");
 
                 // The update command is derived from the 5000-row table's schema; it matches
-                // dtFive only because both select every column from the same table.
+                // dtHundred only because both select every column from the same table.
                 var updateSql = dataTable.GetUpdateCommand("OrderStyleBOM", "UID");
 
-                tester.Update(updateSql, dtFive);
+                tester.Update(updateSql, dtHundred);
                 ShowTestTime("更新100条记录", timeWatch);
 
                 //插入100条 
-                foreach (DataRow dr in dtFive.Rows)
+                foreach (DataRow dr in dtHundred.Rows)
                     dr["UID"] = Guid.NewGuid(); //需要用不同的UID
 
-                tester.Insert(dtFive.GetInsertCommand("OrderStyleBOM"), dtFive);
+                tester.Insert(dtHundred.GetInsertCommand("OrderStyleBOM"), dtHundred);
                 ShowTestTime("插入100条记录", timeWatch);
             }
             catch

@@ -381,11 +381,11 @@ namespace test.DBO
                 foreach (var pairs in keyValuePairs) {
                     // The same SQL text is rebuilt per dictionary, so each dictionary must supply
                     // every parameter the SQL names; keys are bound by name, not by position.
-                    var comman = db.Sql(sql);
+                    var command = db.Sql(sql);
                     foreach (var pair in pairs) {
-                        comman.Parameter(pair.Key, pair.Value);
+                        command.Parameter(pair.Key, pair.Value);
                     }
-                    comman.Execute();
+                    command.Execute();
                 }
                 db.Commit();
             }
