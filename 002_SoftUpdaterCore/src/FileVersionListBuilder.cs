@@ -85,10 +85,9 @@ namespace SoftUpdater.Core
             FileVersionList versionOnline = new FileVersionList();
             using (WebClient webclient = new WebClient())
             {
-                byte[] buffer = null;
                 try
                 {
-                    buffer = webclient.DownloadData(serverUrl);
+                    byte[] buffer = webclient.DownloadData(serverUrl);
                     var lines = Encoding.UTF8.GetString(buffer).Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var item in lines)
                     {

@@ -192,8 +192,7 @@ namespace test.DBO
                     }
                     while (rd.Read())
                     {
-                        DataRow dr;
-                        dr = dt.Rows.Add();
+                        DataRow dr = dt.Rows.Add();
                         for (int i = 0; i < rd.FieldCount; i++)
                         {
                             // Values are copied by ordinal, in the column order set up from the

@@ -332,8 +332,7 @@ namespace test.DBO
                 {
                     for (int i = 0; i < paras.Length; i++)
                     {
-                        FluentDbParameter fluentDbParameter = paras[i];
-                        cmd.Parameter(fluentDbParameter.Key, fluentDbParameter.Value);
+                        cmd.Parameter(paras[i].Key, paras[i].Value);
                     }
                 }
 
